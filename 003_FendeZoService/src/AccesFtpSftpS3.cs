@@ -100,7 +100,7 @@ internal sealed class StockageFtp : IStockage
         var taille = await client.GetFileSize(chemin, -1L, jeton);
         if (taille >= 0) return taille;
         // SIZE refusé : la taille vient des informations de l'objet
-        var entree = await client.GetObjectInfo(chemin, jeton: jeton);
+        var entree = await client.GetObjectInfo(chemin, token: jeton);
         if (entree == null) throw new FileNotFoundException("n'existe plus : " + chemin);
         return entree.Size;
     }

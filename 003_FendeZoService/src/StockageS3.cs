@@ -134,3 +134,34 @@ internal sealed class StockageS3 : IStockage
         try { _client.Dispose(); } catch { }
     }
 }
+
+/// <summary>Flux en lecture seule sur celui d'un propriétaire (la réponse S3) : refermé, il referme
+/// le flux puis son propriétaire.</summary>
+internal sealed class FluxProprietaire(Stream flux, IDisposable proprietaire) : Stream
+{
+    public override bool CanRead => true;
+    public override bool CanSeek => false;
+    public override bool CanWrite => false;
+    public override long Length => flux.Length;
+    public override long Position { get => flux.Position; set => throw new NotSupportedException(); }
+
+    public override int Read(byte[] buffer, int offset, int count) => flux.Read(buffer, offset, count);
+
+    public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        => flux.ReadAsync(buffer, cancellationToken);
+
+    public override void Flush() { }
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            flux.Dispose();
+            proprietaire.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+}
