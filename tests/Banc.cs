@@ -35,6 +35,22 @@ internal static class Banc
         return port;
     }
 
+    /// <summary>Une playlist (« titre;média;durée » par ligne) et un port libre pour la doublure du PlayOut.</summary>
+    public static (string Playlist, int Port) Antenne(params string[] lignes)
+    {
+        var playlist = Path.Combine(Dossier(), "playlist.txt");
+        File.WriteAllLines(playlist, lignes);
+        return (playlist, PortLibre());
+    }
+
+    /// <summary>Un process sur la doublure du PlayOut, scanné toutes les 5 s.</summary>
+    public static ReglagesProcess Process(int port, string destination, params string[] sources) => new()
+    {
+        Nom = "Process " + port, PlayOutAdresse = "127.0.0.1", PlayOutPort = port, IntervalleScanSecondes = 5,
+        Destination = new AccesRepertoire { Chemin = destination },
+        Sources = sources.Select(s => new AccesRepertoire { Chemin = s }).ToList(),
+    };
+
     public static async Task Attendre(Func<bool> condition, int secondes = 20)
     {
         for (var fin = DateTime.Now.AddSeconds(secondes); !condition(); await Task.Delay(100))
@@ -75,6 +91,18 @@ internal sealed class Pilote : IDisposable
     public async Task<ReglagesProcess> Reglages(string id) => (await Get<ConfigPourFenetre>("config")).Process.Single(p => p.Id == id);
 
     public async Task<EtatProcess> Etat(string id) => (await Get<EtatMover>("etat")).Process.Single(p => p.Id == id);
+
+    /// <summary>Attend qu'une relecture de l'état vérifie la condition ; rend cet état.</summary>
+    public async Task<EtatMover> Attendre(Func<EtatMover, bool> condition, int secondes = 30)
+    {
+        for (var fin = DateTime.Now.AddSeconds(secondes); ; await Task.Delay(200))
+        {
+            var etat = await Get<EtatMover>("etat?journal=0");
+            if (condition(etat)) return etat;
+            if (DateTime.Now > fin)
+                throw new TimeoutException("état non atteint ; journal :\n" + string.Join("\n", etat.Journal.Select(l => $"[{l.Process}] {l.Texte}")));
+        }
+    }
 
     public void Dispose() => Moteur.Arreter();
 }

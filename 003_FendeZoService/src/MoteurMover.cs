@@ -293,7 +293,6 @@ internal sealed class MoteurMover
     public async Task<ReponseSimple> TesterAccesAsync(OrdreTester ordre)
     {
         var acces = ordre.Acces;
-        MagasinConfig.Normaliser(new ReglagesProcess { Destination = acces });
         try
         {
             using var delai = new CancellationTokenSource(TimeSpan.FromMinutes(1));
@@ -319,7 +318,6 @@ internal sealed class MoteurMover
     public async Task<ReponseParcourir> ParcourirAsync(OrdreParcourir ordre)
     {
         var acces = ordre.Acces;
-        MagasinConfig.Normaliser(new ReglagesProcess { Destination = acces });
         var motDePasse = MotDePasse(ordre.ProcessId, acces);
         try
         {
