@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using FendeZo.Commun;
 
@@ -142,4 +144,258 @@ public sealed class AccesModele : Modele
         new("sftp", "SFTP (SSH)"),
         new("s3", "S3 et compatibles"),
     ];
+}
+
+/// <summary>
+/// Les réglages d'un process, nouveau ou existant : tous ses champs, l'essai et le parcours de
+/// chacun de ses accès, l'essai du PlayOut. Enregistrer ou Dupliquer passent par le service.
+/// </summary>
+public partial class FenetreProcess : Window
+{
+    private readonly ClientService _client;
+    private readonly ReglagesProcess _reglages;
+    private readonly ObservableCollection<AccesModele> _repertoires;
+    private readonly ObservableCollection<AccesModele> _sources;
+    private readonly AccesModele _destination;
+
+    /// <summary>Null garde la clé enregistrée, vide l'efface, un texte la remplace.</summary>
+    private string? _nouvelleCleApi;
+
+    /// <summary>Le double créé par « Dupliquer », que l'appelant ouvre à son tour.</summary>
+    public ReglagesProcess? ProcessDuplique { get; private set; }
+
+    public FenetreProcess(ClientService client, ReglagesProcess reglages, bool nouveau)
+    {
+        InitializeComponent();
+        _client = client;
+        _reglages = reglages;
+        Title = nouveau ? "Nouveau process" : "Process — " + reglages.Nom;
+        BoutonDupliquer.Visibility = nouveau ? Visibility.Collapsed : Visibility.Visible;
+
+        NomBox.Text = reglages.Nom;
+        AdresseBox.Text = reglages.PlayOutAdresse;
+        PortBox.Text = reglages.PlayOutPort.ToString(CultureInfo.InvariantCulture);
+        IndiquerCle();
+        IntervalleBox.Text = reglages.IntervalleScanSecondes.ToString(CultureInfo.InvariantCulture);
+        HorizonBox.Text = reglages.HorizonMinutes.ToString(CultureInfo.InvariantCulture);
+        ProfondeurBox.Text = reglages.ProfondeurScan.ToString(CultureInfo.InvariantCulture);
+
+        _repertoires = new(reglages.RepertoiresVideo.Select(a => new AccesModele(a, false, false)));
+        _sources = new(reglages.Sources.Select(a => new AccesModele(a, false, true)));
+        _destination = new AccesModele(reglages.Destination, true, false);
+        RepertoiresListe.ItemsSource = _repertoires;
+        SourcesListe.ItemsSource = _sources;
+        DestinationControle.Content = _destination;
+        VerificationBox.SelectedValue = reglages.Verification;
+
+        VolumeBox.Text = reglages.VolumeUtilisableGo.ToString("0.###", Affichage.Fr);
+        SeuilHautBox.Text = reglages.SeuilHautPourcent.ToString("0.#", Affichage.Fr);
+        SeuilBasBox.Text = reglages.SeuilBasPourcent.ToString("0.#", Affichage.Fr);
+        PurgeBox.IsChecked = reglages.PurgeActive;
+        CopiesBox.IsChecked = reglages.CopiesActives;
+        DebitBox.Text = reglages.DebitMaxMoParSeconde > 0 ? reglages.DebitMaxMoParSeconde.ToString("0.#", Affichage.Fr) : string.Empty;
+    }
+
+    private void IndiquerCle() => IndicationCle.Text = _nouvelleCleApi switch
+    {
+        null => _reglages.CleApiDefinie ? "enregistrée — vide = conservée" : "aucune",
+        "" => "sera effacée",
+        _ => "nouvelle",
+    };
+
+    private void CleApi_Changed(object sender, RoutedEventArgs e)
+    {
+        _nouvelleCleApi = CleApiBox.Password;
+        IndiquerCle();
+    }
+
+    private void MotDePasse_Changed(object sender, RoutedEventArgs e)
+    {
+        if (sender is PasswordBox boite && boite.DataContext is AccesModele acces)
+            acces.NouveauMotDePasse = boite.Password;
+    }
+
+    private static AccesModele? Acces(object sender) => (sender as FrameworkElement)?.DataContext as AccesModele;
+
+    private static void Ecrire(TextBlock cible, string texte, bool ok)
+    {
+        cible.Text = texte;
+        cible.Foreground = Affichage.Pinceau(ok ? "StateOk" : "StateDanger");
+    }
+
+    // ---- accès ----
+
+    private async void Tester_Click(object sender, RoutedEventArgs e)
+    {
+        if (Acces(sender) is not { } acces)
+            return;
+        acces.CouleurResultat = Affichage.Pinceau("TextSecondary");
+        acces.Resultat = "Essai…";
+        try
+        {
+            var reponse = await _client.TesterAsync(new OrdreTester { Acces = acces.VersAcces(), Ecriture = acces.Ecriture, ProcessId = _reglages.Id });
+            acces.Resultat = reponse.Message;
+            acces.CouleurResultat = Affichage.Pinceau(reponse.Ok ? "StateOk" : "StateDanger");
+        }
+        catch (Exception exception)
+        {
+            acces.Resultat = "Service injoignable : " + exception.Message;
+            acces.CouleurResultat = Affichage.Pinceau("StateDanger");
+        }
+    }
+
+    private void Parcourir_Click(object sender, RoutedEventArgs e)
+    {
+        if (Acces(sender) is not { } acces)
+            return;
+        var fenetre = new FenetreParcourir(_client, _reglages.Id, acces.VersAcces()) { Owner = this };
+        if (fenetre.ShowDialog() != true)
+            return;
+        acces.Chemin = fenetre.CheminChoisi;
+        if (acces.EstS3)
+            acces.Compartiment = fenetre.CompartimentChoisi;
+    }
+
+    private void Retirer_Click(object sender, RoutedEventArgs e)
+    {
+        if (Acces(sender) is { } acces && !_repertoires.Remove(acces))
+            _sources.Remove(acces);
+    }
+
+    private void AjouterRepertoire_Click(object sender, RoutedEventArgs e) =>
+        _repertoires.Add(new AccesModele(new AccesRepertoire(), false, false));
+
+    private void AjouterSource_Click(object sender, RoutedEventArgs e) =>
+        _sources.Add(new AccesModele(new AccesRepertoire(), false, true));
+
+    // ---- PlayOut ----
+
+    private async void TesterPlayOut_Click(object sender, RoutedEventArgs e)
+    {
+        if (!Entier(PortBox, "Port du PlayOut", out var port))
+            return;
+        Ecrire(ResultatPlayOut, "Essai…", true);
+        try
+        {
+            var reponse = await _client.TesterPlayOutAsync(new OrdreTesterPlayOut
+            {
+                Adresse = AdresseBox.Text.Trim(), Port = port, ProcessId = _reglages.Id, NouvelleCleApi = _nouvelleCleApi,
+            });
+            Ecrire(ResultatPlayOut, reponse.Message, reponse.Ok);
+        }
+        catch (Exception exception)
+        {
+            Ecrire(ResultatPlayOut, "Service injoignable : " + exception.Message, false);
+        }
+    }
+
+    /// <summary>Ajoute les répertoires vidéo que le PlayOut déclare et qui manquent à la liste.</summary>
+    private async void LireRepertoires_Click(object sender, RoutedEventArgs e)
+    {
+        if (!Entier(PortBox, "Port du PlayOut", out var port))
+            return;
+        Ecrire(ResultatPlayOut, "Lecture…", true);
+        try
+        {
+            var reponse = await _client.RepertoiresPlayOutAsync(new OrdreRepertoiresPlayOut
+            {
+                Adresse = AdresseBox.Text.Trim(), Port = port, ProcessId = _reglages.Id, NouvelleCleApi = _nouvelleCleApi,
+            });
+            foreach (var repertoire in reponse.Repertoires.Where(r => _repertoires.All(a => !string.Equals(a.Chemin, r.Chemin, StringComparison.OrdinalIgnoreCase))))
+                _repertoires.Add(new AccesModele(new AccesRepertoire { Chemin = repertoire.Chemin }, false, false));
+            Ecrire(ResultatPlayOut, reponse.Message, reponse.Ok);
+        }
+        catch (Exception exception)
+        {
+            Ecrire(ResultatPlayOut, "Service injoignable : " + exception.Message, false);
+        }
+    }
+
+    // ---- enregistrer, dupliquer ----
+
+    private bool Entier(TextBox champ, string nom, out int valeur)
+    {
+        if (int.TryParse(champ.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out valeur))
+            return true;
+        Ecrire(MessageTexte, nom + " : nombre entier attendu.", false);
+        champ.Focus();
+        return false;
+    }
+
+    private bool Nombre(TextBox champ, string nom, out double valeur)
+    {
+        if (double.TryParse(champ.Text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out valeur))
+            return true;
+        Ecrire(MessageTexte, nom + " : nombre attendu.", false);
+        champ.Focus();
+        return false;
+    }
+
+    /// <summary>Les réglages tels que saisis, sur une copie de ceux reçus ; null si un nombre est illisible.</summary>
+    private ReglagesProcess? Saisie()
+    {
+        var r = _reglages.Cloner();
+        if (!Entier(PortBox, "Port du PlayOut", out var port) || !Entier(IntervalleBox, "Intervalle", out var intervalle)
+            || !Entier(HorizonBox, "Horizon", out var horizon) || !Entier(ProfondeurBox, "Profondeur", out var profondeur)
+            || !Nombre(VolumeBox, "Volume utilisable", out var volume) || !Nombre(SeuilHautBox, "Seuil haut", out var haut)
+            || !Nombre(SeuilBasBox, "Seuil bas", out var bas))
+            return null;
+        if (!MainWindow.LireDebit(DebitBox.Text, out var debit))
+        {
+            Ecrire(MessageTexte, "Débit maximum : nombre attendu (Mo/s).", false);
+            return null;
+        }
+
+        r.Nom = NomBox.Text.Trim();
+        r.PlayOutAdresse = AdresseBox.Text.Trim();
+        r.PlayOutPort = port;
+        r.NouvelleCleApi = _nouvelleCleApi;
+        (r.IntervalleScanSecondes, r.HorizonMinutes, r.ProfondeurScan) = (intervalle, horizon, profondeur);
+        r.RepertoiresVideo = _repertoires.Select(a => a.VersAcces()).ToList();
+        r.Sources = _sources.Select(a => a.VersAcces()).ToList();
+        r.Destination = _destination.VersAcces();
+        r.Verification = VerificationBox.SelectedValue as string ?? Verifications.Taille;
+        (r.VolumeUtilisableGo, r.SeuilHautPourcent, r.SeuilBasPourcent) = (volume, haut, bas);
+        r.PurgeActive = PurgeBox.IsChecked == true;
+        r.CopiesActives = CopiesBox.IsChecked == true;
+        r.DebitMaxMoParSeconde = debit;
+        return r;
+    }
+
+    private async void Enregistrer_Click(object sender, RoutedEventArgs e)
+    {
+        if (Saisie() is not { } reglages)
+            return;
+        try
+        {
+            var reponse = await _client.EnregistrerAsync(reglages);
+            if (reponse.Ok)
+                DialogResult = true;
+            else
+                Ecrire(MessageTexte, reponse.Message, false);
+        }
+        catch (Exception exception)
+        {
+            Ecrire(MessageTexte, "Service injoignable : " + exception.Message, false);
+        }
+    }
+
+    private async void Dupliquer_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var reponse = await _client.DupliquerAsync(_reglages.Id);
+            if (!reponse.Ok)
+            {
+                Ecrire(MessageTexte, reponse.Message, false);
+                return;
+            }
+            ProcessDuplique = (await _client.ConfigAsync()).Process.FirstOrDefault(p => p.Id == reponse.Id);
+            Close();
+        }
+        catch (Exception exception)
+        {
+            Ecrire(MessageTexte, "Service injoignable : " + exception.Message, false);
+        }
+    }
 }

@@ -800,7 +800,7 @@ public partial class MainWindow : Window
         // Keys are compared without case, so the same file written with different case is not
         // announced twice.
         var alertesActuelles = etat.Alertes.Select(CleAlerte).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var processActuels = etat.Process.Where(p => p.FichierEnCours is not null).Select(p => p.Id).ToHashSet();
+        var processActuels = etat.Process.Where(p => p.DernierScan is not null).Select(p => p.Id).ToHashSet();
 
         // _alertesVues is null after a connection or a service restart, so that pass only records
         // the current alerts and announces none.
@@ -1062,5 +1062,82 @@ public partial class MainWindow : Window
         // The full list of Ids is sent, not just the moved card.
         var ids = _cartes.Select(c => c.Id).ToList();
         await OrdreAsync(c => c.OrdonnerAsync(ids));
+    }
+}
+
+/// <summary>La couleur de l'icône de la zone de notification.</summary>
+public enum EtatIcone
+{
+    Normal,
+    EnCopie,
+    Alarme,
+}
+
+/// <summary>
+/// L'icône de FendeZo à côté de l'horloge : sa couleur dit l'état du Mover, son info-bulle le
+/// résume, ses bulles annoncent ce qui change. Menu : Ouvrir, bulles oui/non, Quitter.
+/// </summary>
+public sealed class ZoneNotification : IDisposable
+{
+    /// <summary>Au-delà, NotifyIcon refuse le texte de son info-bulle (ArgumentOutOfRangeException).</summary>
+    private const int InfoBulleMax = 127;
+
+    private readonly System.Windows.Forms.NotifyIcon _icone = new() { Text = "FendeZo" };
+    private readonly Dictionary<EtatIcone, DrawingIcon> _icones = new()
+    {
+        [EtatIcone.Normal] = Pastille(System.Drawing.Color.SeaGreen),
+        [EtatIcone.EnCopie] = Pastille(System.Drawing.Color.RoyalBlue),
+        [EtatIcone.Alarme] = Pastille(System.Drawing.Color.Firebrick),
+    };
+
+    public event Action? Ouvrir;
+    public event Action<bool>? BullesChangees;
+    public event Action? Quitter;
+
+    public ZoneNotification(bool bulles)
+    {
+        var menu = new System.Windows.Forms.ContextMenuStrip();
+        menu.Items.Add("Ouvrir", null, (_, _) => Ouvrir?.Invoke());
+        var choixBulles = new System.Windows.Forms.ToolStripMenuItem("Bulles de notification") { Checked = bulles, CheckOnClick = true };
+        choixBulles.CheckedChanged += (_, _) => BullesChangees?.Invoke(choixBulles.Checked);
+        menu.Items.Add(choixBulles);
+        menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+        menu.Items.Add("Quitter", null, (_, _) => Quitter?.Invoke());
+
+        _icone.ContextMenuStrip = menu;
+        _icone.DoubleClick += (_, _) => Ouvrir?.Invoke();
+        _icone.Icon = _icones[EtatIcone.Normal];
+        _icone.Visible = true;
+    }
+
+    public void Mettre(EtatIcone etat, string texte)
+    {
+        _icone.Icon = _icones[etat];
+        _icone.Text = texte.Length <= InfoBulleMax ? texte : texte[..(InfoBulleMax - 1)] + "…";
+    }
+
+    public void Bulle(string titre, string texte, bool alerte) =>
+        _icone.ShowBalloonTip(5000, titre, texte, alerte ? System.Windows.Forms.ToolTipIcon.Warning : System.Windows.Forms.ToolTipIcon.Info);
+
+    /// <summary>Une pastille ronde de la couleur de l'état, dessinée une fois.</summary>
+    private static DrawingIcon Pastille(System.Drawing.Color couleur)
+    {
+        using var image = new System.Drawing.Bitmap(16, 16);
+        using (var dessin = System.Drawing.Graphics.FromImage(image))
+        using (var pinceau = new System.Drawing.SolidBrush(couleur))
+        {
+            dessin.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            dessin.FillEllipse(pinceau, 1, 1, 14, 14);
+        }
+        return DrawingIcon.FromHandle(image.GetHicon());
+    }
+
+    public void Dispose()
+    {
+        _icone.Visible = false;
+        _icone.ContextMenuStrip?.Dispose();
+        _icone.Dispose();
+        foreach (var icone in _icones.Values)
+            icone.Dispose();
     }
 }
