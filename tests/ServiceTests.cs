@@ -215,6 +215,22 @@ public class ServiceTests
     }
 
     [Fact]
+    public async Task Journaux_plus_vieux_que_la_conservation_configuree_effaces_au_demarrage()
+    {
+        _ = Banc.Racine; // avant tout accès à Dossiers : les données vont dans le dossier d'essai
+        Directory.CreateDirectory(Dossiers.Journaux);
+        var ancien = Path.Combine(Dossiers.Journaux, $"fendezo-{DateTime.Today.AddDays(-31):yyyy-MM-dd}.log");
+        var recent = Path.Combine(Dossiers.Journaux, $"fendezo-{DateTime.Today.AddDays(-29):yyyy-MM-dd}.log");
+        File.WriteAllText(ancien, "");
+        File.WriteAllText(recent, "");
+        MagasinConfig.Enregistrer(new ConfigMover { JoursJournaux = 30 });
+
+        using var pilote = new Pilote(garderConfig: true);
+        await Banc.Attendre(() => !File.Exists(ancien));
+        Assert.True(File.Exists(recent));
+    }
+
+    [Fact]
     public async Task Tester_un_dossier_local_en_ecriture_puis_un_acces_injoignable()
     {
         using var pilote = new Pilote();
