@@ -351,8 +351,8 @@ public partial class FenetreProcess : Window
         r.PlayOutPort = port;
         r.NouvelleCleApi = _nouvelleCleApi;
         (r.IntervalleScanSecondes, r.HorizonMinutes, r.ProfondeurScan) = (intervalle, horizon, profondeur);
-        r.RepertoiresVideo = _repertoires.Select(a => a.VersAcces()).ToList();
-        r.Sources = _sources.Select(a => a.VersAcces()).ToList();
+        r.RepertoiresVideo = _repertoires.Where(a => a.EstRenseigne).Select(a => a.VersAcces()).ToList();
+        r.Sources = _sources.Where(a => a.EstRenseigne).Select(a => a.VersAcces()).ToList();
         r.Destination = _destination.VersAcces();
         r.Verification = VerificationBox.SelectedValue as string ?? Verifications.Taille;
         (r.VolumeUtilisableGo, r.SeuilHautPourcent, r.SeuilBasPourcent) = (volume, haut, bas);
