@@ -106,6 +106,11 @@ public class ServiceTests
         Assert.Equal((false, true, 12.3), (etat.CopiesActives, etat.PurgeActive, etat.DebitMaxMoParSeconde));
         Assert.Contains((await pilote.Get<EtatMover>("etat")).Journal, l => l.ProcessId == a && l.Texte.Contains("12,3 Mo/s"));
 
+        // Un ordre qui n'arrive pas en JSON (un formulaire) est refusé et reste sans effet : b est gardé plus bas.
+        using (var formulaire = await new HttpClient().PostAsync($"http://127.0.0.1:{pilote.Port}/api/v1/process/supprimer",
+                   new StringContent($"{{\"id\":\"{b}\"}}", Encoding.UTF8, "text/plain")))
+            Assert.Equal(403, (int)formulaire.StatusCode);
+
         File.WriteAllText(Path.Combine(Dossiers.Copies, a + ".json"), "[]");
         Assert.True((await pilote.Ordre("process/supprimer", new OrdreId { Id = a })).Ok);
         Assert.Equal(new[] { b }, MagasinConfig.Charger().Process.Select(p => p.Id));

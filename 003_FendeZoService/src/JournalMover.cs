@@ -79,7 +79,6 @@ internal sealed class JournalMover
         {
             var ligne = new FendeZo.Commun.LigneJournal
             {
-                Numero = Interlocked.Increment(ref _numero),
                 Heure = DateTime.Now,
                 Process = process,
                 ProcessId = processId,
@@ -90,6 +89,8 @@ internal sealed class JournalMover
             // recent lines stay visible without reading files.
             lock (_verrouRecentes)
             {
+                // Numbered under the lock, so the in-memory lists stay in number order.
+                ligne.Numero = ++_numero;
                 _recentes.AddLast(ligne);
                 while (_recentes.Count > LignesEnMemoire)
                     _recentes.RemoveFirst();

@@ -107,8 +107,9 @@ internal sealed class RegistreCopies
 
         lock (_verrou)
         {
+            // The entry itself is removed: a copy added again at the same path meanwhile stays.
             foreach (FichierCopie f in disparus)
-                _fichiers.RemoveAll(g => string.Equals(g.Chemin, f.Chemin, StringComparison.OrdinalIgnoreCase));
+                _fichiers.Remove(f);
             Enregistrer();
         }
         return disparus;

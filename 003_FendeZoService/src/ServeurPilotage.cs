@@ -104,6 +104,15 @@ internal sealed class ServeurPilotage
             return;
         }
 
+        // Une page web ne pilote pas le service : son navigateur envoie Origin, et ne poste du JSON
+        // qu'après une demande préalable (CORS) à laquelle ce serveur ne répond jamais.
+        if (requete.Entetes.ContainsKey("Origin") || (requete.Methode == "POST"
+            && !requete.Entetes.GetValueOrDefault("Content-Type", "").StartsWith("application/json", StringComparison.OrdinalIgnoreCase)))
+        {
+            await RepondreAsync(flux, 403, Erreur("Ordre refusé : le service ne se pilote qu'en JSON, et pas depuis une page web."), jeton);
+            return;
+        }
+
         string corps = string.Empty;
         if (requete.LongueurCorps > 0)
         {
@@ -305,6 +314,7 @@ internal sealed class ServeurPilotage
         200 => "OK",
         400 => "Bad Request",
         401 => "Unauthorized",
+        403 => "Forbidden",
         404 => "Not Found",
         413 => "Payload Too Large",
         _ => "Internal Server Error",
