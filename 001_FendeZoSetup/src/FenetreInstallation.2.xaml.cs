@@ -523,8 +523,8 @@ public partial class FenetreInstallation : Window
         if (MessageBox.Show(this,
                 "Arrêter le service FendeZo ?\n\nPlus aucune copie ni purge tant qu'il est arrêté ; une copie en cours est interrompue.",
                 "FendeZo — installation", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        await Executer("Arrêt du service…", () => ServiceWindows.Arreter(TimeSpan.FromSeconds(60)), "Service arrêté.");
-        AfficherPilotage(null, "service arrêté");
+        if (await Executer("Arrêt du service…", () => ServiceWindows.Arreter(TimeSpan.FromSeconds(60)), "Service arrêté."))
+            AfficherPilotage(null, "service arrêté");
     }
 
     private async void Tester_Click(object sender, RoutedEventArgs e)
@@ -593,6 +593,7 @@ public partial class FenetreInstallation : Window
                 ServiceWindows.Supprimer();
                 Ecrire("Service supprimé.", "StateOk");
             });
+            AfficherPilotage(null, "service non installé");
             SupprimerRaccourcis();
             Ecrire("Raccourcis supprimés.", "StateOk");
             // Removes a per-user logon start entry for the control window; a missing value is not
@@ -609,7 +610,7 @@ public partial class FenetreInstallation : Window
             Ecrire($"Désinstallation terminée. Configuration et journaux gardés dans {ServiceWindows.DossierDonnees}.", "StateOk");
         }
         catch (Exception ex) { Ecrire($"ÉCHEC : {Message(ex)}", "StateDanger"); }
-        finally { Occuper(false); AfficherPilotage(null, "service non installé"); }
+        finally { Occuper(false); }
     }
 
     /// <summary>
