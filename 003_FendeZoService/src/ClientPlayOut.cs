@@ -49,14 +49,14 @@ internal static class ClientPlayOut
         var racine = doc.RootElement;
         // A missing or non-integer "status" becomes 0 rather than an error, and missing text
         // fields become empty strings.
-        var versionStatut = racine.TryGetProperty("status", out var s) && s.TryGetInt32(out var v) ? v : 0;
-        var versionStatutTexte = racine.TryGetProperty("statusText", out var st)
+        var statut = racine.TryGetProperty("status", out var s) && s.TryGetInt32(out var v) ? v : 0;
+        var texteStatut = racine.TryGetProperty("statusText", out var st)
             && st.ValueKind == JsonValueKind.String ? st.GetString() ?? "" : "";
-        var logiciel = racine.TryGetProperty("version", out var lv)
+        var version = racine.TryGetProperty("version", out var lv)
             && lv.ValueKind == JsonValueKind.String ? lv.GetString() ?? "" : "";
         var machine = racine.TryGetProperty("machine", out var m)
             && m.ValueKind == JsonValueKind.String ? m.GetString() ?? "" : "";
-        return new ReponsePingPlayOut(versionStatut, versionStatutTexte, logiciel, machine.Trim());
+        return new ReponsePingPlayOut(statut, texteStatut, version, machine.Trim());
     }
 
     public static async Task<PlaylistLue> LirePlaylistAsync(string adresse, int port, string? cle, int minutes, CancellationToken jeton)

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using FendeZo.Service;
+using FendeZo.Commun;
 
 namespace FendeZo.Service;
 
@@ -20,7 +20,7 @@ internal sealed class JournalMover
     /// <summary>Nombre de lignes conservées en mémoire, sans relire les fichiers.</summary>
     private const int LignesEnMemoire = 2000;
 
-    private readonly ConcurrentQueue<FendeZo.Commun.LigneJournal> _file = new();
+    private readonly ConcurrentQueue<LigneJournal> _file = new();
 
     /// <summary>Borne dure de la file : au-delà, les lignes sont perdues mais on les
     /// compte — pas de mémoire sans fond si le disque ne suit pas.</summary>
@@ -28,8 +28,8 @@ internal sealed class JournalMover
 
     private int _enAttente;
     private long _perdues;
-    private readonly LinkedList<FendeZo.Commun.LigneJournal> _recentes = new();
-    private readonly LinkedList<FendeZo.Commun.LigneJournal> _erreurs = new();
+    private readonly LinkedList<LigneJournal> _recentes = new();
+    private readonly LinkedList<LigneJournal> _erreurs = new();
     private readonly object _verrouRecentes = new();
     private readonly object _verrouEcriture = new();
 
@@ -77,7 +77,7 @@ internal sealed class JournalMover
         // journal.
         try
         {
-            var ligne = new FendeZo.Commun.LigneJournal
+            var ligne = new LigneJournal
             {
                 Heure = DateTime.Now,
                 Process = process,
@@ -122,7 +122,7 @@ internal sealed class JournalMover
 
     /// <summary>Toutes les lignes strictement postérieures à un numéro ; 0 = les plus récentes en
     /// mémoire. Bornée à une réponse.</summary>
-    public List<FendeZo.Commun.LigneJournal> Depuis(long numero)
+    public List<LigneJournal> Depuis(long numero)
     {
         lock (_verrouRecentes)
         {
@@ -138,14 +138,14 @@ internal sealed class JournalMover
     }
 
     /// <summary>Toutes les erreurs conservées, de la plus récente à la plus ancienne.</summary>
-    public List<FendeZo.Commun.LigneJournal> Erreurs()
+    public List<LigneJournal> Erreurs()
     {
         lock (_verrouRecentes)
             return _erreurs.Reverse().ToList();
     }
 
     /// <summary>Nombre d'erreurs conservées et dernière erreur.</summary>
-    public (int total, FendeZo.Commun.LigneJournal? derniere) EtatErreurs()
+    public (int total, LigneJournal? derniere) EtatErreurs()
     {
         lock (_verrouRecentes)
             return (_erreurs.Count, _erreurs.Last?.Value);
@@ -232,7 +232,7 @@ internal sealed class JournalMover
         }
     }
 
-    private static string Formater(FendeZo.Commun.LigneJournal l)
+    private static string Formater(LigneJournal l)
     {
         var niveau = l.Niveau switch { "erreur" => "ERREUR — ", "alerte" => "ALERTE — ", _ => string.Empty };
         return $"{l.Heure:yyyy-MM-dd HH:mm:ss.fff}  [{l.Process}]  {niveau}{l.Texte}";
@@ -247,9 +247,9 @@ internal sealed class JournalMover
         try
         {
             // A retention of zero or less is treated as one day, so today's file is never deleted.
-            var keep = Math.Max(1, JoursConservation);
+            var jours = Math.Max(1, JoursConservation);
             // With 90 days kept on the 100th day of a year, files dated before day 10 are removed.
-            var limite = DateTime.Now.Date.AddDays(-keep);
+            var limite = DateTime.Now.Date.AddDays(-jours);
             foreach (var fichier in Directory.EnumerateFiles(Dossiers.Journaux, "fendezo-*.log"))
             {
                 var nom = Path.GetFileNameWithoutExtension(fichier);

@@ -53,7 +53,7 @@ internal sealed class RegistreCopies
 
     public List<FichierCopie> Tous()
     {
-        lock (_verrou) return _fichiers.Select(f => f).ToList();
+        lock (_verrou) return _fichiers.ToList();
     }
 
     public long TailleTotale()

@@ -206,12 +206,9 @@ internal sealed class ServeurPilotage
                     OrdreTester ordre = Lire<OrdreTester>(corps);
                     return Rendre(await Task.Run(() => _moteur.TesterAccesAsync(ordre)));
                 case "/api/v1/parcourir":
-                    OrdreParcourir demande = Lire<OrdreParcourir>(corps);
-                    ReponseParcourir reponse = await _moteur.ParcourirAsync(demande);
-                    return (200, reponse);
+                    return (200, await _moteur.ParcourirAsync(Lire<OrdreParcourir>(corps)));
                 case "/api/v1/repertoires-playout":
-                    ReponseRepertoiresPlayOut reponse4 = await _moteur.RepertoiresPlayOutAsync(Lire<OrdreRepertoiresPlayOut>(corps));
-                    return (200, reponse4);
+                    return (200, await _moteur.RepertoiresPlayOutAsync(Lire<OrdreRepertoiresPlayOut>(corps)));
                 case "/api/v1/tester-playout":
                     return Rendre(await _moteur.TesterPlayOutAsync(Lire<OrdreTesterPlayOut>(corps)));
             }

@@ -110,7 +110,7 @@ internal sealed class StockageFtp : IStockage
         var client = await ClientAsync(jeton);
         _fluxOuvert = true;
         // En binaire, depuis le début du fichier
-        return await client.OpenRead(chemin, FluentFTP.FtpDataType.Binary, 0, true, jeton);
+        return await client.OpenRead(chemin, FtpDataType.Binary, 0, true, jeton);
     }
 
     public void Dispose()

@@ -94,7 +94,7 @@ internal sealed class StockageS3 : IStockage
                 // L'objet-dossier éventuel (clé = préfixe, ou terminée par /) est ignoré.
                 if (objet.Key.Length <= prefixe.Length || objet.Key.EndsWith('/')) continue;
                 resultat.Add(new ElementStockage(objet.Key[prefixe.Length..],
-                                                 objet.Key, false, Convert.ToInt64(objet.Size)));
+                                                 objet.Key, false, objet.Size));
             }
             // Paging stops when the listing is complete, or when a truncated reply carries no
             // continuation token, so a server that omits it cannot cause an endless loop.
@@ -109,7 +109,7 @@ internal sealed class StockageS3 : IStockage
         try
         {
             var meta = await _client.GetObjectMetadataAsync(_compartiment, chemin, jeton);
-            return Convert.ToInt64(meta.ContentLength);
+            return meta.ContentLength;
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {
