@@ -1,7 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using FendeZo.Service;
+using System.Text.Json;
+using FendeZo.Commun;
 
 namespace FendeZo.Service;
 
@@ -25,9 +26,9 @@ internal static class MagasinConfig
             return new AccesPilotage();
         try
         {
-            return System.Text.Json.JsonSerializer.Deserialize<AccesPilotage>(File.ReadAllText(CheminPilotage), FendeZo.Commun.JsonMover.OptionsFichier) ?? new AccesPilotage();
+            return JsonSerializer.Deserialize<AccesPilotage>(File.ReadAllText(CheminPilotage), JsonMover.OptionsFichier) ?? new AccesPilotage();
         }
-        catch (System.Text.Json.JsonException exception)
+        catch (JsonException exception)
         {
             // Only JSON errors are rewrapped with the file path; I/O errors pass through
             // unchanged.
@@ -39,22 +40,22 @@ internal static class MagasinConfig
     {
         Directory.CreateDirectory(Dossiers.Config);
         var chemin = CheminPilotage + ".ecriture";
-        File.WriteAllText(chemin, System.Text.Json.JsonSerializer.Serialize(acces, FendeZo.Commun.JsonMover.OptionsFichier));
+        File.WriteAllText(chemin, JsonSerializer.Serialize(acces, JsonMover.OptionsFichier));
         // Written in full to a side file, then renamed over the target, so a crash never leaves
         // pilotage.json half written.
         File.Move(chemin, CheminPilotage, overwrite: true);
     }
 
-    public static FendeZo.Commun.ConfigMover Charger()
+    public static ConfigMover Charger()
     {
         if (!File.Exists(Chemin))
-            return new FendeZo.Commun.ConfigMover();
+            return new ConfigMover();
         // Read before the try, so a read failure surfaces as an I/O error, not as unreadable
         // configuration.
         var json = File.ReadAllText(Chemin);
         try
         {
-            var config = System.Text.Json.JsonSerializer.Deserialize<FendeZo.Commun.ConfigMover>(json, FendeZo.Commun.JsonMover.OptionsFichier) ?? throw new InvalidDataException("fichier vide");
+            var config = JsonSerializer.Deserialize<ConfigMover>(json, JsonMover.OptionsFichier) ?? throw new InvalidDataException("fichier vide");
             // A missing process list becomes empty so callers can iterate without a null check.
             config.Process ??= [];
             foreach (var processus in config.Process)
@@ -62,21 +63,21 @@ internal static class MagasinConfig
                 Normaliser(processus);
                 // Débit non fini ou nul : pas de limite ; sinon borné entre 1 et 10 000 Mo/s.
                 processus.DebitMaxMoParSeconde = double.IsFinite(processus.DebitMaxMoParSeconde) && processus.DebitMaxMoParSeconde > 0
-                    ? Math.Clamp(processus.DebitMaxMoParSeconde, 1, 10_000)
+                    ? Math.Clamp(processus.DebitMaxMoParSeconde, LimitesDebit.Min, LimitesDebit.Max)
                     : 0;
             }
             return config;
         }
-        catch (System.Text.Json.JsonException exception)
+        catch (JsonException exception)
         {
             throw new InvalidDataException("Configuration illisible (" + Chemin + ") : " + exception.Message, exception);
         }
     }
 
-    public static void Enregistrer(FendeZo.Commun.ConfigMover config)
+    public static void Enregistrer(ConfigMover config)
     {
         Directory.CreateDirectory(Dossiers.Config);
-        var json = System.Text.Json.JsonSerializer.Serialize(config, FendeZo.Commun.JsonMover.OptionsFichier);
+        var json = JsonSerializer.Serialize(config, JsonMover.OptionsFichier);
         var temporaire = Chemin + ".ecriture";
         File.WriteAllText(temporaire, json);
         // Version précédente conservée avant le renommage.
@@ -89,11 +90,11 @@ internal static class MagasinConfig
 
     /// <summary>Complète les réglages lus : les valeurs absentes sont remplacées par des listes ou
     /// chaînes vides (ou une valeur par défaut), et les identifiants manquants sont créés.</summary>
-    public static void Normaliser(FendeZo.Commun.ReglagesProcess p)
+    public static void Normaliser(ReglagesProcess p)
     {
         p.Sources ??= [];
         p.RepertoiresVideo ??= [];
-        p.Destination ??= new FendeZo.Commun.AccesRepertoire();
+        p.Destination ??= new AccesRepertoire();
         p.Nom ??= string.Empty;
         p.PlayOutAdresse ??= string.Empty;
         p.Verification ??= "taille";

@@ -29,7 +29,7 @@ sealed class ProcessMover
     /// The settings object is replaced whole, never modified in place. Methods copy it once into a
     /// local `r` so that a single scan or copy sees one consistent configuration.
     /// </summary>
-    volatile ReglagesProcess _r;
+    volatile ReglagesProcess _reglages;
     readonly JournalMover _journal;
     readonly SignauxDeVie _signaux;
     /// <summary>Fichiers protégés par les AUTRES process — appelé en dehors de notre verrou.</summary>
@@ -63,7 +63,7 @@ sealed class ProcessMover
         Func<ProcessMover, IEnumerable<string>> protegesAilleurs,
         RegistreCopies? registre = null)
     {
-        _r = reglages;
+        _reglages = reglages;
         _journal = journal;
         _signaux = signaux;
         _protegesAilleurs = protegesAilleurs;
@@ -74,8 +74,8 @@ sealed class ProcessMover
             Alerte("registre des copies illisible, mis de côté : les fichiers copiés jusqu'ici ne seront plus purgés automatiquement");
     }
 
-    public string Id => _r.Id;
-    public ReglagesProcess Reglages => _r;
+    public string Id => _reglages.Id;
+    public ReglagesProcess Reglages => _reglages;
     public RegistreCopies Registre { get; }
 
     public void Demarrer()
@@ -99,8 +99,8 @@ sealed class ProcessMover
     /// <summary>Prend la configuration du superviseur. Ce qui change est relu au prochain cycle ou scan.</summary>
     public void MettreAJour(ReglagesProcess reglages)
     {
-        var avant = _r;
-        _r = reglages;
+        var avant = _reglages;
+        _reglages = reglages;
         if (avant.CopiesActives && !reglages.CopiesActives)
             lock (_verrou) _copieEnCours?.CancelAsync();
         else if (!avant.CopiesActives && reglages.CopiesActives)
@@ -151,9 +151,9 @@ sealed class ProcessMover
 
     // --- Journal du process : chaîne avec son nom, pour tout ce qui n'entre pas dans l'état -
 
-    void Info(string texte) => _journal.Info(_r.Nom, _r.Id, texte);
-    void Alerte(string texte) => _journal.Alerte(_r.Nom, _r.Id, texte);
-    void Erreur(string texte) => _journal.Erreur(_r.Nom, _r.Id, texte);
+    void Info(string texte) => _journal.Info(_reglages.Nom, _reglages.Id, texte);
+    void Alerte(string texte) => _journal.Alerte(_reglages.Nom, _reglages.Id, texte);
+    void Erreur(string texte) => _journal.Erreur(_reglages.Nom, _reglages.Id, texte);
 
     // Anti-rafale pour les causes qui se rejouent à chaque scan ou chaque copie (conflit avec
     // un autre PC, disque plein…) : l'incident est gardé dans l'état, personne ne le retape.
@@ -216,7 +216,7 @@ sealed class ProcessMover
 
             // The interval is held between 5 seconds and 1 hour. A zero or absurd setting can
             // neither spin the loop nor stall it.
-            var attente = TimeSpan.FromSeconds(Math.Clamp(_r.IntervalleScanSecondes, 5, 3600));
+            var attente = TimeSpan.FromSeconds(Math.Clamp(_reglages.IntervalleScanSecondes, 5, 3600));
             lock (_verrou) _prochainScan = DateTime.Now + attente;
             // Wakes on the timeout or on DemanderScan, whichever comes first. That is how a
             // configuration change takes effect without waiting out the interval.
@@ -227,7 +227,7 @@ sealed class ProcessMover
 
     async Task ScannerAsync(CancellationToken jeton)
     {
-        var r = _r;
+        var r = _reglages;
         if (string.IsNullOrWhiteSpace(r.PlayOutAdresse))
         {
             PasserEnErreur("adresse du Quarato PlayOut non renseignée");
@@ -481,7 +481,7 @@ sealed class ProcessMover
             var copies = 0;
             // CopiesActives is read again before each file, so pausing takes effect between files
             // as well as during one.
-            while (!jeton.IsCancellationRequested && _r.CopiesActives)
+            while (!jeton.IsCancellationRequested && _reglages.CopiesActives)
             {
                 var element = Prendre();
                 if (element is null) break;
@@ -492,7 +492,7 @@ sealed class ProcessMover
                     // Checked again under the lock that MettreAJour uses for cancelling. If the
                     // pause came after Prendre, the item goes back at the head of the queue so its
                     // place in line is kept.
-                    if (!_r.CopiesActives) { _attente.Insert(0, element); break; }
+                    if (!_reglages.CopiesActives) { _attente.Insert(0, element); break; }
                     _copieEnCours = copie;
                 }
                 try
@@ -542,7 +542,7 @@ sealed class ProcessMover
 
     async Task<bool> CopierAsync(ElementAttente element, CancellationToken jeton)
     {
-        var r = _r;
+        var r = _reglages;
         var destination = r.Destination;
         var erreurDestination = Preparer(destination);
         if (erreurDestination is not null) throw new IOException($"destination {destination.Chemin} : {erreurDestination}");
@@ -561,7 +561,7 @@ sealed class ProcessMover
 
         // Fichier provisoire récent : un autre process copie déjà ce fichier vers la même destination.
         var finale = Path.Combine(destination.Chemin, element.Nom);
-        var provisoire = new FileInfo(finale + ".fendezo");
+        var provisoire = new FileInfo(finale + CopieurFichier.ExtensionProvisoire);
         // A temporary file written less than 10 minutes ago is taken as a copy in progress. An
         // older one counts as a leftover and does not block.
         if (provisoire.Exists && DateTime.UtcNow - provisoire.LastWriteTimeUtc < TimeSpan.FromMinutes(10))
@@ -608,7 +608,7 @@ sealed class ProcessMover
                     // fields from another thread.
                     lock (_verrou) { _octets = faits; _total = total; _debit = vitesse; _phase = phase; }
                 },
-                () => _r.DebitMaxMoParSeconde,
+                () => _reglages.DebitMaxMoParSeconde,
                 jeton);
 
             if (resultat.Reussie)
@@ -648,14 +648,14 @@ sealed class ProcessMover
     /// </summary>
     public void NettoyerProvisoires()
     {
-        var destination = _r.Destination;
+        var destination = _reglages.Destination;
         if (string.IsNullOrWhiteSpace(destination.Chemin)) return;
         try
         {
             if (Preparer(destination) is not null || !Directory.Exists(destination.Chemin)) return;
             // Every file with the temporary suffix is deleted, whatever its age, so this belongs
             // before the copies start.
-            foreach (var fichier in Directory.EnumerateFiles(destination.Chemin, "*" + extensionProvisoire))
+            foreach (var fichier in Directory.EnumerateFiles(destination.Chemin, "*" + CopieurFichier.ExtensionProvisoire))
             {
                 try
                 {
@@ -668,8 +668,6 @@ sealed class ProcessMover
         catch (Exception erreur) { Alerte("nettoyage des fichiers provisoires impossible : " + erreur.Message); }
     }
 
-    const string extensionProvisoire = ".fendezo";
-
     // --- Purge --------------------------------------------------------------------------
 
     async Task PurgerAsync(CancellationToken jeton)
@@ -679,10 +677,10 @@ sealed class ProcessMover
         if (!await _verrouPurge.WaitAsync(0, jeton)) return;     // déjà en cours : on s'efface
         try
         {
-            var r = _r;
+            var r = _reglages;
             // Gigabytes are 1024³ bytes. For example 500 gives 536 870 912 000 bytes. Zero or less
             // means no purge at all.
-            var volume = (long)(r.VolumeUtilisableGo * 1024d * 1024d * 1024d);
+            var volume = (long)(r.VolumeUtilisableGo * Format.Go);
             // Occupation is the size of registered copies, not the disk's real usage.
             var occupation = Registre.TailleTotale();
             if (volume <= 0) { EtatPurge(false, null, null); return; }
@@ -691,11 +689,11 @@ sealed class ProcessMover
             // low = 85 899 345 920. The purge starts above high and stops at or below low.
             var haut = (long)(volume * r.SeuilHautPourcent / 100.0);
             var bas = (long)(volume * r.SeuilBasPourcent / 100.0);
-            if (occupation <= haut) { EtatPurge(false, null, "normal", $"remplissage {p(occupation)}, sous le seuil haut ({Format.Pourcent(r.SeuilHautPourcent)})"); return; }
+            if (occupation <= haut) { EtatPurge(false, null, "normal", $"remplissage {Remplissage(occupation)}, sous le seuil haut ({Format.Pourcent(r.SeuilHautPourcent)})"); return; }
             if (!r.PurgeActive)
             {
-                EtatPurge(true, $"Seuil haut dépassé ({p(occupation)}) — purge coupée", "coupee",
-                    $"SEUIL HAUT DÉPASSÉ : remplissage {p(occupation)} (seuil {Format.Pourcent(r.SeuilHautPourcent)}) — purge coupée, rien n'est supprimé", alerte: true);
+                EtatPurge(true, $"Seuil haut dépassé ({Remplissage(occupation)}) — purge coupée", "coupee",
+                    $"SEUIL HAUT DÉPASSÉ : remplissage {Remplissage(occupation)} (seuil {Format.Pourcent(r.SeuilHautPourcent)}) — purge coupée, rien n'est supprimé", alerte: true);
                 return;
             }
 
@@ -762,18 +760,18 @@ sealed class ProcessMover
             {
                 // Still above low. It is marked as overflow only if also above high, so a partial
                 // purge below high is not flagged as an overflow.
-                EtatPurge(occupation > haut, $"Seuil bas inatteignable ({p(occupation)}) — le reste est protégé", "inatteignable",
-                    $"SEUIL BAS INATTEIGNABLE : remplissage {p(occupation)} après {supprimes} suppression(s). " +
+                EtatPurge(occupation > haut, $"Seuil bas inatteignable ({Remplissage(occupation)}) — le reste est protégé", "inatteignable",
+                    $"SEUIL BAS INATTEIGNABLE : remplissage {Remplissage(occupation)} après {supprimes} suppression(s). " +
                     "Le reste est protégé (playlist à venir, absent des sources, ou suppression impossible). Rien n'est forcé.", alerte: true);
             }
             else
             {
-                Info($"purge terminée : {supprimes} fichier(s) supprimé(s), remplissage {p(occupation)} (seuil bas {Format.Pourcent(r.SeuilBasPourcent)})");
+                Info($"purge terminée : {supprimes} fichier(s) supprimé(s), remplissage {Remplissage(occupation)} (seuil bas {Format.Pourcent(r.SeuilBasPourcent)})");
                 EtatPurge(false, null, "normal");
             }
             // Occupation as a share of the usable volume. For example 90 GiB out of 100 GiB gives
             // 90 %.
-            string p(long o) => Format.Pourcent(o * 100.0 / volume);
+            string Remplissage(long o) => Format.Pourcent(o * 100.0 / volume);
         }
         finally { _verrouPurge.Release(); }
     }
@@ -794,7 +792,7 @@ sealed class ProcessMover
 
     public (EtatProcess etat, List<AlerteFichier> alertes) Lire()
     {
-        var r = _r;
+        var r = _reglages;
         lock (_verrou)
         {
             // The "next file" shown skips failed items, the same way Prendre does.
@@ -811,7 +809,7 @@ sealed class ProcessMover
                 Introuvables = _alertes.Count(a => a.Motif != "non-vu"), NonVus = _alertes.Count(a => a.Motif == "non-vu"),
                 PresenceParPlayOut = _presenceParPlayOut == true,
                 DernierScan = _dernierScan, ProchainScan = _prochainScan,
-                OccupationOctets = Registre.TailleTotale(), VolumeOctets = (long)(r.VolumeUtilisableGo * 1024d * 1024d * 1024d),
+                OccupationOctets = Registre.TailleTotale(), VolumeOctets = (long)(r.VolumeUtilisableGo * Format.Go),
                 SeuilHautPourcent = r.SeuilHautPourcent, SeuilBasPourcent = r.SeuilBasPourcent, PurgeActive = r.PurgeActive,
                 CopiesActives = r.CopiesActives,
                 Depassement = _depassement, MessagePurge = _messagePurge,
