@@ -53,7 +53,7 @@ public sealed class CarteProcess : Modele
     /// Clamped to 100 and zero when the total is unknown, so a copy that overshoots its announced
     /// size still draws a full bar; 512 Mo of 1024 gives 50.
     /// </summary>
-    public double Progression => _e.OctetsTotal <= 0 ? 0 : System.Math.Min(100, _e.OctetsCopies * 100.0 / _e.OctetsTotal);
+    public double Progression => _e.OctetsTotal <= 0 ? 0 : Math.Min(100, _e.OctetsCopies * 100.0 / _e.OctetsTotal);
 
     public string TexteCopie => _e.FichierEnCours is null
         ? string.Empty
@@ -86,7 +86,7 @@ public sealed class CarteProcess : Modele
     /// <summary>
     /// Zero when no usable volume is set, which also keeps the purge text on its "not set" wording.
     /// </summary>
-    public double Remplissage => _e.VolumeOctets <= 0 ? 0 : System.Math.Min(100, _e.OccupationOctets * 100.0 / _e.VolumeOctets);
+    public double Remplissage => _e.VolumeOctets <= 0 ? 0 : Math.Min(100, _e.OccupationOctets * 100.0 / _e.VolumeOctets);
 
     public string TexteRemplissage => _e.VolumeOctets > 0
         ? $"Remplissage {Remplissage.ToString("0.#", Affichage.Fr)} % — {Affichage.Taille(_e.OccupationOctets)} sur {Affichage.Taille(_e.VolumeOctets)} · seuils {_e.SeuilBasPourcent.ToString("0.#", Affichage.Fr)} / {_e.SeuilHautPourcent.ToString("0.#", Affichage.Fr)} %"
@@ -106,25 +106,25 @@ public sealed class CarteProcess : Modele
     /// Star widths place the threshold marks on the bar: a low threshold of 70 gives 70* then 30*;
     /// out-of-range values are clamped so neither part goes negative.
     /// </summary>
-    public GridLength PartSeuilBas => new(System.Math.Clamp(_e.SeuilBasPourcent, 0, 100), GridUnitType.Star);
-    public GridLength PartApresSeuilBas => new(100 - System.Math.Clamp(_e.SeuilBasPourcent, 0, 100), GridUnitType.Star);
-    public GridLength PartSeuilHaut => new(System.Math.Clamp(_e.SeuilHautPourcent, 0, 100), GridUnitType.Star);
-    public GridLength PartApresSeuilHaut => new(100 - System.Math.Clamp(_e.SeuilHautPourcent, 0, 100), GridUnitType.Star);
+    public GridLength PartSeuilBas => new(Math.Clamp(_e.SeuilBasPourcent, 0, 100), GridUnitType.Star);
+    public GridLength PartApresSeuilBas => new(100 - Math.Clamp(_e.SeuilBasPourcent, 0, 100), GridUnitType.Star);
+    public GridLength PartSeuilHaut => new(Math.Clamp(_e.SeuilHautPourcent, 0, 100), GridUnitType.Star);
+    public GridLength PartApresSeuilHaut => new(100 - Math.Clamp(_e.SeuilHautPourcent, 0, 100), GridUnitType.Star);
 
     public bool PurgeActive => _e.PurgeActive;
     public bool CopiesActives => _e.CopiesActives;
 
     public string LigneTuile {
         get {
-            string a = (_e.Introuvables > 0 ? $"⚠ {_e.Introuvables} introuvable(s) · " : "")
-                     + (_e.NonVus > 0 ? $"⚠ {_e.NonVus} non vu(s) par le PlayOut · " : "");
+            string alertes = (_e.Introuvables > 0 ? $"⚠ {_e.Introuvables} introuvable(s) · " : "")
+                           + (_e.NonVus > 0 ? $"⚠ {_e.NonVus} non vu(s) par le PlayOut · " : "");
             // A file in progress wins over every state, error included, because the first arm
             // ignores the state value.
             return _e.Etat switch {
-                _ when _e.FichierEnCours is not null => $"{a}{_e.FichierEnCours} · {Progression.ToString("0", Affichage.Fr)} % · {_e.DebitMoParSeconde.ToString("0", Affichage.Fr)} Mo/s{TexteMaxCourt}",
-                "erreur" => a + _e.Message,
-                "pause" => a + "copies en pause",
-                _ => a + (_e.ProchainFichier is null ? "à jour" : "prochain : " + _e.ProchainFichier),
+                _ when _e.FichierEnCours is not null => $"{alertes}{_e.FichierEnCours} · {Progression.ToString("0", Affichage.Fr)} % · {_e.DebitMoParSeconde.ToString("0", Affichage.Fr)} Mo/s{TexteMaxCourt}",
+                "erreur" => alertes + _e.Message,
+                "pause" => alertes + "copies en pause",
+                _ => alertes + (_e.ProchainFichier is null ? "à jour" : "prochain : " + _e.ProchainFichier),
             };
         }
     }
@@ -141,7 +141,7 @@ public sealed class CarteProcess : Modele
     /// <summary>
     /// Null and empty lines are dropped, so optional parts leave no blank lines in the tooltip.
     /// </summary>
-    public string InfoTuile => string.Join(System.Environment.NewLine,
+    public string InfoTuile => string.Join(Environment.NewLine,
         new[] {
             Nom + " — " + TexteEtat,
             PlayOut,

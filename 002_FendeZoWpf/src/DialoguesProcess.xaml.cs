@@ -104,9 +104,9 @@ public sealed class AccesModele : Modele
 
     public string Resultat { get => _resultat; set => Changer(ref _resultat, value); }
 
-    private System.Windows.Media.Brush _couleurResultat = System.Windows.Media.Brushes.Gray;
+    private Brush _couleurResultat = Brushes.Gray;
 
-    public System.Windows.Media.Brush CouleurResultat { get => _couleurResultat; set => Changer(ref _couleurResultat, value); }
+    public Brush CouleurResultat { get => _couleurResultat; set => Changer(ref _couleurResultat, value); }
     /// <summary>Le test, c'est le même tri sur champ qu'à l'enregistrement — un port vide
     /// teste le port par défaut, pas zéro.</summary>
     public AccesRepertoire VersAcces() => new() {

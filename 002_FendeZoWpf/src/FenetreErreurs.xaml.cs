@@ -29,14 +29,14 @@ public partial class FenetreErreurs : Window
     {
         try
         {
-            var notifs = await _client.ErreursAsync();
-            Liste.ItemsSource = notifs.Select(l => new LigneErreur(l)).ToList();
+            var erreurs = await _client.ErreursAsync();
+            Liste.ItemsSource = erreurs.Select(l => new LigneErreur(l)).ToList();
             // With no error shown, 0 is sent, which should clear nothing newer.
-            _jusqua = notifs.Count == 0 ? 0 : notifs.Max(l => l.Numero);
+            _jusqua = erreurs.Count == 0 ? 0 : erreurs.Max(l => l.Numero);
 
-            MessageTexte.Text = notifs.Count == 0
+            MessageTexte.Text = erreurs.Count == 0
                 ? "Aucune erreur en attente."
-                : notifs.Count + " erreur(s), la plus récente en haut. Le journal garde tout.";
+                : erreurs.Count + " erreur(s), la plus récente en haut. Le journal garde tout.";
         }
         catch (Exception ex)
         {

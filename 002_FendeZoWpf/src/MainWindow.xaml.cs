@@ -976,7 +976,7 @@ public partial class MainWindow : Window
         }
 
         // A JSON file without this exact Format value is refused before anything is sent.
-        if (document is null || document.Format != "fendezo-configuration")
+        if (document is null || document.Format != DocumentConfiguration.FormatAttendu)
         {
             MessageBox.Show(this, "Ce fichier n'est pas une configuration FendeZo.", "FendeZo", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
