@@ -100,7 +100,7 @@ internal static class ParcoursReseau
     private static ReponseParcourir Racine()
     {
         var reponse = new ReponseParcourir { Ok = true, Chemin = string.Empty, Parent = null };
-        foreach (var drive in System.IO.DriveInfo.GetDrives())
+        foreach (var drive in DriveInfo.GetDrives())
         {
             try
             {
@@ -190,7 +190,7 @@ internal static class ParcoursReseau
         }
         else
         {
-            parent = System.IO.Path.GetDirectoryName(chemin.TrimEnd('\\')) ?? string.Empty;
+            parent = Path.GetDirectoryName(chemin.TrimEnd('\\')) ?? string.Empty;
         }
 
         var reponse = new ReponseParcourir { Ok = true, Chemin = chemin, Parent = parent };
